@@ -34,7 +34,7 @@ namespace Torrimex.Navsuite.DataCaching
 
         public void AddCacheAccessor(ICacheAccessor cacheAccessor)
         {
-            if (_RequiredDataSetName == "")
+            if (string.IsNullOrEmpty(_RequiredDataSetName))
             {
                 if (cacheAccessor.RequiredDataSetName == null || cacheAccessor.RequiredDataSetName == "")
                 {

@@ -7,6 +7,7 @@ using System.Runtime.Serialization;
 
 namespace Torrimex.Navsuite.DataCaching
 {
+    [Serializable]
     public class DataCacheUpdateFailedException : System.ApplicationException
     {
         public DataCacheUpdateFailedException()

@@ -32,8 +32,8 @@ namespace Torrimex.Navsuite.DatabaseServerCommands
         {
             if ( _GlobalData )
             {
-                string globalCurrentSchemaPath = DataDirectoryHelper.CurrentSchemaCurrentPath( DataType.Global );
-                string uncGlobalCurrentSchemaPath = DataDirectoryHelper.UncCurrentSchemaCurrentPath( _NewMasterMachineName, DataType.Global );
+                string globalCurrentSchemaPath = DataDirectoryHelper.CurrentSchemaCurrentPath( DataType.GlobalData );
+                string uncGlobalCurrentSchemaPath = DataDirectoryHelper.UncCurrentSchemaCurrentPath( _NewMasterMachineName, DataType.GlobalData );
 
                 // The target folder on the new master is removed first, so it ends up holding only
                 // what is copied from the local folder.
@@ -45,8 +45,8 @@ namespace Torrimex.Navsuite.DatabaseServerCommands
 
             if ( _NavigationData )
             {
-                string navigationCurrentSchemaPath = DataDirectoryHelper.CurrentSchemaCurrentPath( DataType.Navigation );
-                string uncNavigationCurrentSchemaPath = DataDirectoryHelper.UncCurrentSchemaCurrentPath( _NewMasterMachineName, DataType.Navigation );
+                string navigationCurrentSchemaPath = DataDirectoryHelper.CurrentSchemaCurrentPath( DataType.NavigationData );
+                string uncNavigationCurrentSchemaPath = DataDirectoryHelper.UncCurrentSchemaCurrentPath( _NewMasterMachineName, DataType.NavigationData );
 
                 Directory.Delete( uncNavigationCurrentSchemaPath, true );
                 FileSystemHelper.CopyDirectory( navigationCurrentSchemaPath, uncNavigationCurrentSchemaPath, new string[] { "*.*" }, OverwriteScenarios.OverwriteOlder );
@@ -54,8 +54,8 @@ namespace Torrimex.Navsuite.DatabaseServerCommands
 
             if ( _LocalData )
             {
-                string localCurrentSchemaPath = DataDirectoryHelper.CurrentSchemaCurrentPath( DataType.Local );
-                string uncLocalCurrentSchemaPath = DataDirectoryHelper.UncCurrentSchemaCurrentPath( _NewMasterMachineName, DataType.Local );
+                string localCurrentSchemaPath = DataDirectoryHelper.CurrentSchemaCurrentPath( DataType.LocalData );
+                string uncLocalCurrentSchemaPath = DataDirectoryHelper.UncCurrentSchemaCurrentPath( _NewMasterMachineName, DataType.LocalData );
 
                 Directory.Delete( uncLocalCurrentSchemaPath, true );
                 FileSystemHelper.CopyDirectory( localCurrentSchemaPath, uncLocalCurrentSchemaPath, new string[] { "*.*" }, OverwriteScenarios.OverwriteOlder );

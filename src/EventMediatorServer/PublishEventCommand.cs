@@ -24,7 +24,7 @@ namespace Torrimex.Navsuite.EventMediatorServer
 		{
 			_EventMediatorMulticastIPEndPoint = new IPEndPoint(AppSettingsHelper.EventMediatorMulticastAddress, AppSettingsHelper.EventMediatorMulticastPort);
 			_EventMediatorMulticastUdpClient = new UdpClient();
-			_EventMediatorMulticastUdpClient.Ttl = 0; // Not 1 or there will be no loop back on the H-net.
+			_EventMediatorMulticastUdpClient.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 0); // Multicast TTL 0 (Linux refuses Ttl = 0): looped back to this machine's listeners, sent out on no interface.
 		}
 
 		public static IPEndPoint EventMediatorMulticastIPEndPoint { get { return _EventMediatorMulticastIPEndPoint; } }

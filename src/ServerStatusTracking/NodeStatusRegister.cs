@@ -490,11 +490,11 @@ namespace Torrimex.Navsuite.ServerStatusTracking
                 {
                     int nextVersionA = Convert.ToInt32(splitVersionA[i]);
                     int nextVersionB = Convert.ToInt32(splitVersionB[i]);
-                    if (nextVersionB > nextVersionA)
+                    if (nextVersionA > nextVersionB)
                     {
                         return true;
                     }
-                    if (nextVersionA > nextVersionB)
+                    if (nextVersionB > nextVersionA)
                     {
                         return false;
                     }
