@@ -331,6 +331,8 @@ namespace Torrimex.Navsuite.DatabaseServer
                 }
                 catch
                 {
+                    // Rows read before the failure must not mix with the main file's.
+                    dataSet.Clear();
                     // The suffix has one-second resolution, so a file already set aside in the
                     // same second is deleted and replaced.
                     string tempInvalidFilePath = String.Format("{0}.bad_{1}", tempFilePath, DateTime.Now.ToString("yyyyMMdd_HHmmss"));
@@ -370,6 +372,8 @@ namespace Torrimex.Navsuite.DatabaseServer
             }
             catch
             {
+                // Rows read before the failure must not mix with the default file's.
+                dataSet.Clear();
                 //Saving corrupted file so we can debug it later...
                 string invalidFilePath = String.Format("{0}.bad_{1}", filePath, DateTime.Now.ToString("yyyyMMdd_HHmmss"));
                 if (File.Exists(invalidFilePath))

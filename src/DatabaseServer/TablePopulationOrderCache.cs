@@ -132,7 +132,7 @@ namespace Torrimex.Navsuite.DatabaseServer
                     foreach ( DataRelation relation in dataTable.ChildRelations )
                     {
                         if ( relation.ChildTable == dataTable )
-                            break;
+                            continue;
 
                         if ( !updateOrder.Contains( relation.ChildTable.TableName ) )
                         {
@@ -209,7 +209,7 @@ namespace Torrimex.Navsuite.DatabaseServer
                     foreach ( DataRelation relation in dataTable.ParentRelations )
                     {
                         if ( relation.ParentTable == dataTable )
-                            break;
+                            continue;
 
                         if ( !updateOrder.Contains( relation.ParentTable.TableName ) )
                         {
