@@ -15,7 +15,7 @@ namespace Torrimex.Navsuite.Common
         public static void CopyDirectory(string source, string target, string[] patterns, OverwriteScenarios overwriteScenario)
         {
             DirectoryInfo sourceDirectory = new DirectoryInfo(source);
-            int sourcePathLength = sourceDirectory.FullName.TrimEnd(Path.DirectorySeparatorChar).Length;
+            int sourcePathLength = sourceDirectory.FullName.Length;
 
             foreach (string pattern in patterns)
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Runtime.Serialization;
 
 namespace Torrimex.Navsuite.Data.LocalData
 {
@@ -19,17 +18,6 @@ namespace Torrimex.Navsuite.Data.LocalData
             BeginInit();
             InitClass();
             EndInit();
-        }
-
-        /// <summary>
-        /// Deserialization in the default (XML) remoting format: the schema is this class's own,
-        /// so only the data is read from <paramref name="info"/>.
-        /// </summary>
-        protected NodeConfig(SerializationInfo info, StreamingContext context)
-            : base(info, context, false)
-        {
-            InitClass();
-            GetSerializationData(info, context);
         }
 
         public NodeConfigurationDataTable NodeConfiguration
