@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
-# Builds the project and runs its tests inside a private network namespace, so that the event
-# mediator's multicast and the remoting servers reach no network but the namespace's own.
-# The test process is node NODE2; the tests start master nodes as NODE1 in a UTS namespace of
-# their own. Ends with "N passed, N failed"; exits non-zero when a test fails or none ran.
+# Builds the project and runs its tests on two "machines": network namespaces of their own,
+# linked only to each other by a veth pair, so that the event mediator's multicast and the
+# remoting servers reach no network but theirs. The test process is node NODE2; the tests start
+# master nodes as NODE1 in the other namespace (NAVSUITE_NODE1_NETNS names it).
+# Ends with "N passed, N failed"; exits non-zero when a test fails or none ran.
 set -euo pipefail
 cd "$(dirname "$0")"
 
@@ -10,18 +11,38 @@ if ! command -v mono >/dev/null; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete
 fi
+if ! command -v ip >/dev/null || ! command -v nsenter >/dev/null; then
+    apt-get update
+    DEBIAN_FRONTEND=noninteractive apt-get install -y iproute2 util-linux
+fi
 
 dotnet build tests/Navsuite.Tests.csproj -nologo -v q
 
 work=$(mktemp -d)
-trap 'rm -rf "$work"' EXIT
-printf '127.0.0.1 localhost NODE1 NODE2 NODE3\n' > "$work/hosts"
+node1=navsuite-node1-$$
+node2=navsuite-node2-$$
+cleanup() {
+    ip netns del "$node1" 2>/dev/null || true
+    ip netns del "$node2" 2>/dev/null || true
+    rm -rf "$work"
+}
+trap cleanup EXIT
+printf '127.0.0.1 localhost\n10.77.0.1 NODE1\n10.77.0.2 NODE2\n' > "$work/hosts"
+
+ip netns add "$node1"
+ip netns add "$node2"
+ip link add "nav1-$$" netns "$node1" type veth peer name "nav2-$$" netns "$node2"
+for n in 1 2; do
+    ns=navsuite-node$n-$$
+    ip -n "$ns" link set lo up
+    ip -n "$ns" addr add "10.77.0.$n/24" dev "nav$n-$$"
+    ip -n "$ns" link set "nav$n-$$" up
+    ip -n "$ns" route add 224.0.0.0/4 dev "nav$n-$$"
+done
 
 set +e
-unshare --net --uts --mount --fork bash -c '
+NAVSUITE_NODE1_NETNS=$node1 ip netns exec "$node2" unshare --uts --mount --fork bash -c '
     set -e
-    ip link set lo up
-    ip route add 224.0.0.0/4 dev lo src 127.0.0.1
     hostname NODE2
     mount --bind "$1/hosts" /etc/hosts
     MONO_IOMAP=all dotnet test tests/Navsuite.Tests.csproj --no-build -nologo \

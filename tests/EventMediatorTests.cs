@@ -140,6 +140,26 @@ namespace Torrimex.Navsuite.Tests
         }
 
         [Fact]
+        public void RemoteEventTooLargeForADatagramIsHandledHereAndLaterEventsStillGoOut()
+        {
+            ChartSubscriber subscriber = new ChartSubscriber();
+            EventMediatorFacade.Subscribe(subscriber);
+            try
+            {
+                string largeChart = new string('x', 70000);
+                Assert.True(EventMediatorFacade.Publish(new ChartSharedEventArgs(largeChart)));
+                Assert.True(EventMediatorFacade.Publish(new ChartSharedEventArgs("Tay")));
+
+                Assert.True(TestSupport.WaitUntil(() => subscriber.Count("shared " + largeChart) == 1, 5000));
+                Assert.True(TestSupport.WaitUntil(() => subscriber.Count("shared Tay") == 1, 5000));
+            }
+            finally
+            {
+                EventMediatorFacade.Unsubscribe(subscriber);
+            }
+        }
+
+        [Fact]
         public void RemoteEventOverThePayloadLimitIsRefused()
         {
             Assert.False(EventMediatorFacade.Publish(new ChartSharedEventArgs(new string('x', 2000)), EventPriority.Normal, 1000));

@@ -10,9 +10,10 @@ using Torrimex.Navsuite.Data.LocalData;
 namespace Torrimex.Navsuite.Tests
 {
     /// <summary>
-    /// The node NODE1, master of the cluster, run as NavsuiteServer.exe in a child process with
-    /// a host name of its own, from a folder of its own that holds the program, this test
-    /// assembly (for the test data sets and commands) and the test settings.
+    /// The node NODE1, master of the cluster, run as NavsuiteServer.exe in a child process on the
+    /// other "machine" (the network namespace that NAVSUITE_NODE1_NETNS names) with a host name of
+    /// its own, from a folder of its own that holds the program, this test assembly (for the test
+    /// data sets and commands) and the test settings.
     /// </summary>
     internal sealed class MasterNodeProcess : IDisposable
     {
@@ -26,7 +27,7 @@ namespace Torrimex.Navsuite.Tests
 
         public MasterNodeProcess()
         {
-            // This node calls the master's servers but listens on no port: the master has it.
+            // This node, played by the test process, calls the master's servers and starts none of its own.
             lock (typeof(MasterNodeProcess))
             {
                 if (!_ClientChannelRegistered)
@@ -74,8 +75,9 @@ namespace Torrimex.Navsuite.Tests
         /// </summary>
         public void Start()
         {
-            ProcessStartInfo startInfo = new ProcessStartInfo("unshare",
-                "--uts sh -c 'hostname " + MachineName + " && exec mono --debug NavsuiteServer.exe'");
+            ProcessStartInfo startInfo = new ProcessStartInfo("nsenter",
+                "--net=/run/netns/" + Environment.GetEnvironmentVariable("NAVSUITE_NODE1_NETNS") +
+                " unshare --uts sh -c 'hostname " + MachineName + " && exec mono --debug NavsuiteServer.exe'");
             startInfo.WorkingDirectory = Folder;
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardInput = true;

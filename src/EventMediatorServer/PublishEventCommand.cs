@@ -24,7 +24,6 @@ namespace Torrimex.Navsuite.EventMediatorServer
 		{
 			_EventMediatorMulticastIPEndPoint = new IPEndPoint(AppSettingsHelper.EventMediatorMulticastAddress, AppSettingsHelper.EventMediatorMulticastPort);
 			_EventMediatorMulticastUdpClient = new UdpClient();
-			_EventMediatorMulticastUdpClient.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 0); // Multicast TTL 0 (Linux refuses Ttl = 0): looped back to this machine's listeners, sent out on no interface.
 		}
 
 		public static IPEndPoint EventMediatorMulticastIPEndPoint { get { return _EventMediatorMulticastIPEndPoint; } }
@@ -103,17 +102,17 @@ namespace Torrimex.Navsuite.EventMediatorServer
 					{
 						break;
 					}
-                    else if (i == AppSettingsHelper.EventMediatorSendRetries) // i starts at 0.
-                    {
-                    	// if the ReceiveEventCommand didn't arrive, then just queue the event locally.
-                    	_EventMediator.EnqueueReceivedEventMessage(_Data, true);
-                        break; // continue; other computers are relying on the UdpClient.Receive() to receive!!
-                    }
 				}
 				catch(Exception e) // Catch any exception (doesn't matter if it's a SocketAccessException or UIDNotExistException, 
 				{                  // we're just trying to send a UDP packet).
 				    ExceptionManager.Publish(e);
 				}
+                if (i == AppSettingsHelper.EventMediatorSendRetries) // i starts at 0.
+                {
+                	// if the ReceiveEventCommand didn't arrive, then just queue the event locally.
+                	_EventMediator.EnqueueReceivedEventMessage(_Data, true);
+                    break; // continue; other computers are relying on the UdpClient.Receive() to receive!!
+                }
 				i++;
 				Thread.Sleep(1);
 
