@@ -19,18 +19,20 @@ using Xunit;
 namespace Torrimex.Navsuite.Tests
 {
     /// <summary>
-    /// Adds a chart to the global data of the node it runs on.
+    /// Adds a chart with no scale to the global data of the node it runs on, and deletes another.
     /// </summary>
     [Serializable]
-    public class AddChartCommand : ICommand
+    public class ChangeChartsCommand : ICommand
     {
         private int _Id;
         private string _Name;
+        private int _DeletedId;
 
-        public AddChartCommand(int id, string name)
+        public ChangeChartsCommand(int id, string name, int deletedId)
         {
             _Id = id;
             _Name = name;
+            _DeletedId = deletedId;
         }
 
         public object Execute()
@@ -39,6 +41,7 @@ namespace Torrimex.Navsuite.Tests
             values.Add("Id", _Id);
             values.Add("Name", _Name);
             DataCacheHelper.AddRow(typeof(Charts), "Chart", values);
+            DataCacheHelper.DeleteRow(typeof(Charts), "Chart", _DeletedId);
             return Environment.MachineName;
         }
     }
@@ -53,7 +56,8 @@ namespace Torrimex.Navsuite.Tests
         public ClusterFixture()
         {
             Charts charts = new Charts();
-            charts.Tables["Chart"].Rows.Add(1, "Harbour");
+            charts.Tables["Chart"].Rows.Add(1, "Harbour", 50000);
+            charts.Tables["Chart"].Rows.Add(4, "Wreck", 2000);
             TestSupport.WriteXml(charts, Master.GlobalDataPath("Charts.xml"));
 
             MasterAvailabilityHandler.Instance.Enabled = true;
@@ -141,7 +145,8 @@ namespace Torrimex.Navsuite.Tests
                 Assert.NotNull(stored.Tables["Chart"].Rows.Find(2));
 
                 Assert.True(TestSupport.WaitUntil(() => subscriber.Updates.Count > 0, Timeout));
-                DataCacheUpdateEventArgs update = subscriber.Updates[0];
+                DataCacheUpdateEventArgs update;
+                lock (subscriber.Updates) update = subscriber.Updates[0];
                 Assert.Equal("NODE2", update.ClientMachineName);
                 Assert.Equal(MasterNodeProcess.MachineName, update.ServerDataCacheVersionInfo.SourceMachineName);
                 Assert.NotNull(update.Updates.Tables["Chart"].Rows.Find(2));
@@ -157,9 +162,14 @@ namespace Torrimex.Navsuite.Tests
         {
             DataSet charts = DataCache.Instance.GetDataSet(typeof(Charts), true);
 
-            Assert.Equal(MasterNodeProcess.MachineName, ModelServerFacade.ExecuteCommand(new AddChartCommand(3, "Sound")));
+            Assert.True(HasChart(charts, 4));
+
+            Assert.Equal(MasterNodeProcess.MachineName, ModelServerFacade.ExecuteCommand(new ChangeChartsCommand(3, "Sound", 4)));
 
             Assert.True(TestSupport.WaitUntil(() => HasChart(DataCache.Instance.GetDataSet(typeof(Charts)), 3), Timeout));
+            Assert.True(TestSupport.WaitUntil(() => !HasChart(DataCache.Instance.GetDataSet(typeof(Charts)), 4), Timeout));
+            DataSet merged = DataCache.Instance.GetDataSet(typeof(Charts));
+            lock (merged) Assert.Equal(DBNull.Value, merged.Tables["Chart"].Rows.Find(3)["Scale"]);
             Assert.NotNull(TestSupport.ReadXml<Charts>(_Master.GlobalDataPath("Charts.xml")).Tables["Chart"].Rows.Find(3));
         }
 

@@ -23,12 +23,14 @@ namespace Torrimex.Navsuite.Tests
             Assert.Equal(new DateTime(2024, 1, 5, 14, 25, 30), parsed.BackupTime);
             Assert.Equal("Before refit", parsed.UserBackupName);
 
-            BackupDirectoryName built = new BackupDirectoryName("Backups", Environment.MachineName, 2, DateTime.Now, "Weekly");
+            // Built on this node (NODE2) for another machine's backup.
+            BackupDirectoryName built = new BackupDirectoryName("Backups", "NODE1", 10, new DateTime(2024, 3, 1, 8, 0, 0), "Weekly");
             BackupDirectoryName reread;
             Assert.True(BackupDirectoryName.TryParse(built.FullName, out reread));
             Assert.Equal(built.Name, reread.Name);
-            Assert.Equal(Environment.MachineName, reread.SourceMachine);
-            Assert.Equal(2, reread.SchemaVersion);
+            Assert.Equal("NODE1", reread.SourceMachine);
+            Assert.Equal(10, reread.SchemaVersion);
+            Assert.Equal(new DateTime(2024, 3, 1, 8, 0, 0), reread.BackupTime);
             Assert.Equal("Weekly", reread.UserBackupName);
 
             Assert.True(BackupDirectoryName.CompareBackupDirectoriesByDate(parsed, reread) < 0);
@@ -79,7 +81,7 @@ namespace Torrimex.Navsuite.Tests
         }
 
         [Fact]
-        public void ArrayConversionKeepsRowsValuesAndNulls()
+        public void ArrayConversionKeepsRowsValuesNullsAndRowStates()
         {
             Routes routes = new Routes();
             DataTable route = routes.Tables["Route"];
@@ -87,6 +89,7 @@ namespace Torrimex.Navsuite.Tests
             route.Rows.Add(2, "Reef", "Shallow");
             route.Rows.Add(3, "Channel", null);
             routes.Tables["Waypoint"].Rows.Add(30, 1, "Buoy");
+            routes.Tables["Waypoint"].Rows.Add(31, null, "Wreck");
             routes.AcceptChanges();
             route.Rows.Find(2).Delete();
             route.Rows.Find(3)["Name"] = "Inner channel";
@@ -96,16 +99,19 @@ namespace Torrimex.Navsuite.Tests
             Routes copy = new Routes();
             DataSetToArrayConverter.FromArray(copy, array);
 
+            DataRowState[] states = { DataRowState.Unchanged, DataRowState.Deleted, DataRowState.Modified, DataRowState.Added };
             Array routeStates = (Array)((Array)array.GetValue(0)).GetValue(route.Columns.Count);
-            Assert.Equal(new[] { DataRowState.Unchanged, DataRowState.Deleted, DataRowState.Modified, DataRowState.Added },
-                routeStates.Cast<DataRowState>());
+            Assert.Equal(states, routeStates.Cast<DataRowState>());
             DataTable copied = copy.Tables["Route"];
+            Assert.Equal(states, copied.Rows.Cast<DataRow>().Select(row => row.RowState).ToArray());
+            Assert.Equal("Reef", copied.Rows[1]["Name", DataRowVersion.Original]);
             Assert.Equal(new object[] { 1, 3, 4 }, copied.Select().Select(row => row["Id"]));
             Assert.Equal("Moorings", copied.Rows.Find(1)["Notes"]);
             Assert.Equal("Inner channel", copied.Rows.Find(3)["Name"]);
             Assert.Equal(DBNull.Value, copied.Rows.Find(3)["Notes"]);
             Assert.Equal("Bay", copied.Rows.Find(4)["Name"]);
             Assert.Equal(1, copy.Tables["Waypoint"].Rows.Find(30)["RouteId"]);
+            Assert.Equal(DBNull.Value, copy.Tables["Waypoint"].Rows.Find(31)["RouteId"]);
         }
     }
 }

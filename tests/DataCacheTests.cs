@@ -203,6 +203,7 @@ namespace Torrimex.Navsuite.Tests
             DataCache.Instance.GetDataSet(typeof(Routes), true);
             UpdateCounter counter = new UpdateCounter();
             EventMediatorFacade.Subscribe(counter);
+            DateTime beforeChanges = DateTime.Now;
             try
             {
                 DataCacheHelper.AddRow(typeof(Routes), "Route", Values("Id", 2, "Name", "Reef"));
@@ -223,6 +224,7 @@ namespace Torrimex.Navsuite.Tests
                 DataCacheEntry entry = (DataCacheEntry)DataCacheServerSingleton.Instance.ExecuteCommand(
                     new ReturnDataCacheEntryForClientCommand(_RoutesName));
                 Assert.Equal(4, entry.UpdatesSinceRetrievedFromStorage);
+                Assert.True(DatabaseFacade.Instance.LastLocalDataUpdate >= beforeChanges);
                 Assert.True(TestSupport.WaitUntil(() => counter.Count >= 4, 5000), "updates published: " + counter.Count);
             }
             finally

@@ -236,7 +236,7 @@ namespace Torrimex.Navsuite.Tests
         }
 
         [Fact]
-        public void RestoreFactoryDefaultsEmptiesNavigationData()
+        public void RestoreFactoryDefaultsEmptiesNavigationDataAndFailsWithoutDefaults()
         {
             string current = ClearNavigationData();
             WriteFile(Navigation("Chart.xml"), "chart");
@@ -245,6 +245,15 @@ namespace Torrimex.Navsuite.Tests
             Assert.True(DataRecovery.RestoreFactoryDefaults(DataType.NavigationData));
 
             Assert.Empty(Directory.GetFiles(current, "*", SearchOption.AllDirectories));
+
+            // This node has no global data defaults: the restore that started must fail.
+            Directory.CreateDirectory(DataDirectoryHelper.CurrentSchemaCurrentPath(DataType.GlobalData));
+            using (RestoreEvents events = new RestoreEvents())
+            {
+                Assert.False(DataRecovery.RestoreFactoryDefaults(DataType.GlobalData));
+
+                Assert.Equal(new[] { "restoring GlobalData", "failed GlobalData" }, events.Raised);
+            }
         }
 
         [Fact]

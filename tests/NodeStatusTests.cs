@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using Torrimex.Navsuite.Common;
 using Torrimex.Navsuite.Data.LocalData;
 using Torrimex.Navsuite.DataCommon;
@@ -38,9 +39,20 @@ namespace Torrimex.Navsuite.Tests
                 lock (Calls) Calls.Add("master " + previousMasterNode + ">" + masterNode);
             }
 
+            [EventHandler(typeof(NodeStatusRegisterEntryTimedOutEventArgs))]
+            private void HandleTimedOut(NodeStatusRegisterEntry entry)
+            {
+                lock (Calls) Calls.Add("timed out " + entry.MachineName);
+            }
+
             public bool Has(string call)
             {
                 lock (Calls) return Calls.Contains(call);
+            }
+
+            public int Count(string call)
+            {
+                lock (Calls) return Calls.FindAll(c => c == call).Count;
             }
         }
 
@@ -93,10 +105,12 @@ namespace Torrimex.Navsuite.Tests
                 Assert.Equal("NODE1", Register.MasterNodeCandidate);
                 Assert.True(TestSupport.WaitUntil(() => subscriber.Has("nodes NODE2,NODE1") || subscriber.Has("nodes NODE1,NODE2"), Timeout));
 
-                // The master's entry times out and the node is dropped from the available nodes.
+                // The master's entry times out, once, and the node is dropped from the available nodes.
                 Assert.True(TestSupport.WaitUntil(() => MasterStatusHelper.IsMasterUnvailable(Register.MasterStatusFlags), Timeout));
                 Assert.Equal(new List<string> { "NODE2" }, Register.AvailableNodes);
                 Assert.True(TestSupport.WaitUntil(() => subscriber.Has("nodes NODE2"), Timeout));
+                Thread.Sleep(1000);
+                Assert.Equal(1, subscriber.Count("timed out NODE1"));
             }
             finally
             {

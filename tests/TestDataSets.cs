@@ -60,6 +60,7 @@ namespace Torrimex.Navsuite.Data.GlobalData
             DataTable chart = Tables.Add("Chart");
             chart.Columns.Add("Id", typeof(int));
             chart.Columns.Add("Name", typeof(string));
+            chart.Columns.Add("Scale", typeof(int));
             chart.PrimaryKey = new DataColumn[] { chart.Columns["Id"] };
         }
 

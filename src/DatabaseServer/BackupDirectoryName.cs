@@ -35,9 +35,8 @@ namespace Torrimex.Navsuite.DatabaseServer
 			_Name = backupDirectory.Name;
 			_FullName = backupDirectory.FullName;
 
-			// Version is exactly one digit, so a schema version of 10 or more yields a name this
-			// pattern rejects. Machine is greedy and may itself contain underscores.
-			string pattern = @"(?<Machine>^.*)_(?<Version>\d)_(?<DatePart>\d{8})_(?<TimePart>\d{6})_(?<Name>.*$)";
+			// Machine is greedy and may itself contain underscores.
+			string pattern = @"(?<Machine>^.*)_(?<Version>\d+)_(?<DatePart>\d{8})_(?<TimePart>\d{6})_(?<Name>.*$)";
 			Regex r = new Regex(pattern);
 			MatchCollection matches = r.Matches(_Name);
 			if (matches.Count == 1)
@@ -60,10 +59,7 @@ namespace Torrimex.Navsuite.DatabaseServer
 
 		public BackupDirectoryName(string baseDirectory, string sourceMachine, int schemaVersion, DateTime backupTime, string userBackupName)
 		{
-			// The folder name takes the local machine name and the current time, not sourceMachine
-			// and backupTime. The properties still return the passed values, so they can differ
-			// from the name.
-			_Name = String.Format("{0}_{1}_{2}_{3}",System.Environment.MachineName, schemaVersion, DateTime.Now.ToString(DateTimeFormat), userBackupName);
+			_Name = String.Format("{0}_{1}_{2}_{3}",sourceMachine, schemaVersion, backupTime.ToString(DateTimeFormat), userBackupName);
 			_FullName = Path.Combine(baseDirectory,_Name);
 			_SourceMachine = sourceMachine;
 			_SchemaVersion = schemaVersion;

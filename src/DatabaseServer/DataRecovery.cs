@@ -487,13 +487,6 @@ namespace Torrimex.Navsuite.DatabaseServer
             }
             else
             {
-                if (!defaultsDirectory.Exists)
-                {
-                    // Returns after RestoringBackup was raised, so listeners see a start with no
-                    // success or failure event.
-                    return false;
-                }
-
                 int currentSchemaVersion = DatabaseVersion.GetDataSchemaVersion(dataType);
                 success = RestoreBackup(dataType, currentDirectory, defaultsDirectory, currentSchemaVersion,
                                         currentSchemaVersion, false, false);

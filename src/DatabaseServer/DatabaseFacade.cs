@@ -438,9 +438,7 @@ namespace Torrimex.Navsuite.DatabaseServer
 
             File.Move(tempFilePath, filePath);
 
-            // The timestamps follow the DataSetName property, not the CLR type name used for the
-            // file path.
-            string dataSetName = dataSet.DataSetName;
+            string dataSetName = dataSet.GetType().FullName;
             bool isLocalData = dataSetName.StartsWith(LocalDataNameSpacePrefix);
             bool isGlobalData = dataSetName.StartsWith(GlobalDataNameSpacePrefix);
             

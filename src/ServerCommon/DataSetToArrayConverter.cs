@@ -40,21 +40,19 @@ namespace Torrimex.Navsuite.ServerCommon
 				for(int j = 0; j < columnCount; ++j)
 				{
 					DataColumn column = tableColumns[j];
-					Array columnContents = Array.CreateInstance(column.DataType, rowCount);
+					Array columnContents = Array.CreateInstance(typeof(object), rowCount);
 
 					columnsAsArray.SetValue(columnContents, j);
 
 					for(int k = 0; k < rowCount; ++k)
 					{
-						if (tableRows[k].RowState != DataRowState.Deleted)
+						DataRowVersion version = tableRows[k].RowState == DataRowState.Deleted ? DataRowVersion.Original : DataRowVersion.Default;
+						object columnContent = tableRows[k][j, version];
+						if(columnContent == DBNull.Value)
 						{
-							object columnContent = tableRows[k][j];
-							if(columnContent == DBNull.Value)
-							{
-								columnContent = null;
-							}
-							columnContents.SetValue(columnContent, k);
+							columnContent = null;
 						}
+						columnContents.SetValue(columnContent, k);
 					}
 				}
 
@@ -104,18 +102,15 @@ namespace Torrimex.Navsuite.ServerCommon
 
 					DataRow dataRow = dataTable.NewRow();
 
-					if (rowState != DataRowState.Deleted)
-					{
-						for(int k = 0; k < dataColumnCount; ++k)
-						{						
-							columnsAsArray = tableRows.GetValue(k) as Array;
-							object columnContent = columnsAsArray.GetValue(j);
-							if(columnContent == null)
-							{
-								columnContent = DBNull.Value;
-							}
-							dataRow[k] = columnContent;
+					for(int k = 0; k < dataColumnCount; ++k)
+					{						
+						columnsAsArray = tableRows.GetValue(k) as Array;
+						object columnContent = columnsAsArray.GetValue(j);
+						if(columnContent == null)
+						{
+							columnContent = DBNull.Value;
 						}
+						dataRow[k] = columnContent;
 					}
 					
 					dataTable.Rows.Add(dataRow);
@@ -125,11 +120,13 @@ namespace Torrimex.Navsuite.ServerCommon
 							dataRow.AcceptChanges();
 							break;
 						case DataRowState.Deleted:
+							dataRow.AcceptChanges();
 							dataRow.Delete();
 							break;
 						case DataRowState.Modified:
 							// Setting of a value causes the row state to
 							// set to modified
+							dataRow.AcceptChanges();
 							dataRow[0] = dataRow[0];
 							break;
 						default:
@@ -139,7 +136,6 @@ namespace Torrimex.Navsuite.ServerCommon
 			}
 
 			dataSet.EnforceConstraints = true;
-			dataSet.AcceptChanges();
 		}
 
 		/// <summary>

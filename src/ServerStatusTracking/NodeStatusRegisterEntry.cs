@@ -143,9 +143,8 @@ namespace Torrimex.Navsuite.ServerStatusTracking
 			// Measured from the entry's own creation time, not the event's. With a 5000 ms
 			// setting, an entry built at 10:00:00 times out on any check at or after 10:00:05.
 			TimeSpan timeSinceStatusRecorded = DateTime.Now - NodeStatusRegisterEntryCreationTime;
-			// A time-out is never cleared, and the event is published again on every later call
-			// once this is reached.
-			if (timeSinceStatusRecorded >= _NotificationTimeout) {
+			// A time-out is never cleared; the event is published when it is first reached.
+			if (!_TimedOut && timeSinceStatusRecorded >= _NotificationTimeout) {
 				_TimedOut = true;
 				EventMediator.EventMediatorFacade.Publish(new NodeStatusRegisterEntryTimedOutEventArgs(this));
 			}
