@@ -11,9 +11,9 @@ if ! command -v mono >/dev/null; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete
 fi
-if ! command -v ip >/dev/null || ! command -v nsenter >/dev/null; then
+if ! command -v ip >/dev/null; then
     apt-get update
-    DEBIAN_FRONTEND=noninteractive apt-get install -y iproute2 util-linux
+    DEBIAN_FRONTEND=noninteractive apt-get install -y iproute2
 fi
 
 dotnet build tests/Navsuite.Tests.csproj -nologo -v q

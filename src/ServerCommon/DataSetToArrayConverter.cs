@@ -39,7 +39,6 @@ namespace Torrimex.Navsuite.ServerCommon
 
 				for(int j = 0; j < columnCount; ++j)
 				{
-					DataColumn column = tableColumns[j];
 					Array columnContents = Array.CreateInstance(typeof(object), rowCount);
 
 					columnsAsArray.SetValue(columnContents, j);
