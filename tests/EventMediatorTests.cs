@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.IO;
 using System.Threading;
+using Torrimex.Navsuite.Data.GlobalData;
 using Torrimex.Navsuite.EventMediator;
 using Torrimex.Navsuite.EventMediatorInterface;
 using Torrimex.Navsuite.EventMediatorServer;
@@ -24,6 +27,16 @@ namespace Torrimex.Navsuite.Tests
     {
         public ChartSharedEventArgs(string chartName)
             : base(chartName)
+        {
+        }
+    }
+
+    [Serializable]
+    [RemoteEvent]
+    public class ChartAttachedEventArgs : PublishableEventArgs
+    {
+        public ChartAttachedEventArgs(object attachment)
+            : base(attachment)
         {
         }
     }
@@ -54,6 +67,12 @@ namespace Torrimex.Navsuite.Tests
             private void HandleChartShared(string chartName)
             {
                 lock (Calls) Calls.Add("shared " + chartName);
+            }
+
+            [EventHandler(typeof(ChartAttachedEventArgs))]
+            private void HandleChartAttached(object attachment)
+            {
+                lock (Calls) Calls.Add("attached " + attachment.GetType().Name);
             }
 
             public int Count(string call)
@@ -132,6 +151,29 @@ namespace Torrimex.Navsuite.Tests
                 Thread.Sleep(500);
                 Assert.Equal(1, subscriber.Count("shared Forth"));
                 Assert.Equal(1, subscriber.Count("shared Clyde"));
+            }
+            finally
+            {
+                EventMediatorFacade.Unsubscribe(subscriber);
+            }
+        }
+
+        [Fact]
+        public void RemoteEventIsRebuiltOnlyFromTheTypesThatEventsCarry()
+        {
+            ChartSubscriber subscriber = new ChartSubscriber();
+            EventMediatorFacade.Subscribe(subscriber);
+            try
+            {
+                Charts binaryCharts = new Charts();
+                binaryCharts.RemotingFormat = SerializationFormat.Binary;
+                Assert.True(EventMediatorFacade.Publish(new ChartAttachedEventArgs(new FileInfo("Solent.chart"))));
+                Assert.True(EventMediatorFacade.Publish(new ChartAttachedEventArgs(binaryCharts)));
+                Assert.True(EventMediatorFacade.Publish(new ChartAttachedEventArgs(new Charts())));
+
+                Assert.True(TestSupport.WaitUntil(() => subscriber.Count("attached Charts") > 0, 5000));
+                Thread.Sleep(300);
+                lock (subscriber.Calls) Assert.Equal(new[] { "attached Charts" }, subscriber.Calls);
             }
             finally
             {
