@@ -209,6 +209,7 @@ namespace Torrimex.Navsuite.Tests
                 DataCacheHelper.AddRow(typeof(Routes), "Route", Values("Id", 2, "Name", "Reef"));
                 DataCacheHelper.UpdateRow(typeof(Routes), "Route", 1, "Name", "Outer harbour");
                 DataCacheHelper.DeleteRow(typeof(Routes), "Route", 2);
+                DataCacheHelper.DeleteRow(typeof(Routes), "Route", 2);
                 IList waypoints = new ArrayList { new AddRowCacheAccessor(_RoutesName, "Waypoint", Values("Id", 30, "Name", "Buoy")) };
                 DataCache.Instance.AccessDataCache(new AddRowCacheAccessor(_RoutesName, "Route", Values("Id", 3, "Name", "Channel"), waypoints));
 

@@ -49,7 +49,7 @@ namespace Torrimex.Navsuite.DataCaching
 
                 updateAttempt++;
 
-                if (updateAttempt > DataCache.UpdateRetries)
+                if (!cacheAccessCommandResults.UpdatesApplied && updateAttempt > DataCache.UpdateRetries)
                 {
                     throw new DataCacheUpdateFailedException(
                         String.Format("Updates not applied: {0}: {1}",

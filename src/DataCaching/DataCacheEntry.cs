@@ -101,7 +101,7 @@ namespace Torrimex.Navsuite.DataCaching
 
         public override string ToString()
         {
-            return string.Format("DataCacheEntry({0}, mach={1}, age=({2},{3}))", _DataSetType, SourceMachineName, TicksWhenRetrievedFromStorage, UpdatesSinceRetrievedFromStorage);
+            return string.Format("DataCacheEntry({0}, mach={1}, age=({2},{3}))", _DataSet.GetType().AssemblyQualifiedName, SourceMachineName, TicksWhenRetrievedFromStorage, UpdatesSinceRetrievedFromStorage);
         }
 
 

@@ -24,7 +24,11 @@ namespace Torrimex.Navsuite.DataCaching
             DataRow dataRow =
                 dataTable.Rows.Find(_Keys);
 
-            dataRow.Delete();
+            // If no row has these keys, nothing is deleted and no error is raised.
+            if (dataRow != null)
+            {
+                dataRow.Delete();
+            }
 
             return null;
         }

@@ -36,14 +36,12 @@ namespace Torrimex.Navsuite.DatabaseServerCommands
 		{
 			DataCache dataCache = DataCache.Instance;
 
-			// The read happens outside the lock, so the database call does not block other users
-			// of the data set's lock.
-			var dataSet = DatabaseFacade.Instance.GetDataSet(DataSetName);
-
 		    DataCacheEntry dataCacheEntry;
 			// A DataSetName without an entry in DataSetLocks fails here before anything is cached.
 			lock (dataCache.DataSetLocks[DataSetName])
 			{
+				// Read under the lock, so a change saved meanwhile is not replaced by an older copy.
+				var dataSet = DatabaseFacade.Instance.GetDataSet(DataSetName);
 				dataCacheEntry = new DataCacheEntry(dataSet, Environment.MachineName, DateTime.Now.Ticks, 0);
 				dataCache.DataCacheTable.UpdateCacheEntry(DataSetName, dataCacheEntry);
 				// Called after the entry is stored, so the cached data set holds no pending
