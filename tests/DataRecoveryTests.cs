@@ -236,7 +236,7 @@ namespace Torrimex.Navsuite.Tests
         }
 
         [Fact]
-        public void RestoreFactoryDefaultsEmptiesNavigationDataAndFailsWithoutDefaults()
+        public void RestoreFactoryDefaultsEmptiesNavigationDataAndFailsWithoutDefaultsOrWhenOneIsNotCopied()
         {
             string current = ClearNavigationData();
             WriteFile(Navigation("Chart.xml"), "chart");
@@ -254,6 +254,18 @@ namespace Torrimex.Navsuite.Tests
 
                 Assert.Equal(new[] { "restoring GlobalData", "failed GlobalData" }, events.Raised);
             }
+
+            // A defaults file that another user holds locked cannot be copied.
+            DataCacheTests.WriteRoutes(DataCacheTests.LocalDefaults("Routes.xml"), "Factory");
+            WriteFile(DataCacheTests.LocalDefaults("Locked.xml"), "<Locked />");
+            using (new FileStream(DataCacheTests.LocalDefaults("Locked.xml"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            using (RestoreEvents events = new RestoreEvents())
+            {
+                Assert.False(DataRecovery.RestoreFactoryDefaults(DataType.LocalData));
+
+                Assert.Equal(new[] { "restoring LocalData", "failed LocalData" }, events.Raised);
+            }
+            File.Delete(DataCacheTests.LocalDefaults("Locked.xml"));
         }
 
         [Fact]

@@ -229,14 +229,18 @@ namespace Torrimex.Navsuite.DatabaseServer
 
             if (filesGZipped)
             {
-                // Individual decompression failures are only logged, so this step never fails the
-                // restore.
-                DecompressBackupFilesToDirectory(backupDirectory, destinationDirectory);
-
+                // A file that cannot be decompressed fails the restore, after the others are restored.
+                if (!DecompressBackupFilesToDirectory(backupDirectory, destinationDirectory))
+                {
+                    return false;
+                }
             }
             else
             {
-                CopyDirectory(backupDirectory, destinationDirectory);
+                if (!CopyDirectory(backupDirectory, destinationDirectory))
+                {
+                    return false;
+                }
             }
 
             if (performMigration)
@@ -348,8 +352,9 @@ namespace Torrimex.Navsuite.DatabaseServer
             return true;
         }
 
-        private static void DecompressBackupFilesToDirectory(DirectoryInfo backupSubdirectory, DirectoryInfo restoreDirectory)
+        private static bool DecompressBackupFilesToDirectory(DirectoryInfo backupSubdirectory, DirectoryInfo restoreDirectory)
         {
+            bool success = true;
             string statusMessage = string.Format("Decompressing files from {0} to {1}", backupSubdirectory.FullName, restoreDirectory.FullName);
             DataMigrationLogHelper.LogMessage(statusMessage);
 
@@ -375,12 +380,14 @@ namespace Torrimex.Navsuite.DatabaseServer
                                                   srcFileInfo.FullName, restoredPath);
                     DataMigrationLogHelper.LogMessage(statusMessage);
                     // A bad archive is skipped so the remaining files are still restored.
+                    success = false;
                     continue;
                 }
             }
 
             statusMessage = string.Format("Finished decompressing files from {0} to {1}", backupSubdirectory.FullName, restoreDirectory.FullName);
             DataMigrationLogHelper.LogMessage(statusMessage);
+            return success;
         }
 
 
