@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using Torrimex.Navsuite.CommandQueue;
+using Torrimex.Navsuite.Common;
 using Torrimex.Navsuite.Data.GlobalData;
 using Torrimex.Navsuite.Data.LocalData;
 using Torrimex.Navsuite.DataCacheServer;
@@ -43,6 +44,25 @@ namespace Torrimex.Navsuite.Tests
             DataCacheHelper.AddRow(typeof(Charts), "Chart", values);
             DataCacheHelper.DeleteRow(typeof(Charts), "Chart", _DeletedId);
             return Environment.MachineName;
+        }
+    }
+
+    /// <summary>
+    /// Fails on the node it runs on with the exception it was given.
+    /// </summary>
+    [Serializable]
+    public class ThrowCommand : ICommand
+    {
+        private Exception _Exception;
+
+        public ThrowCommand(Exception exception)
+        {
+            _Exception = exception;
+        }
+
+        public object Execute()
+        {
+            throw _Exception;
         }
     }
 
@@ -125,6 +145,23 @@ namespace Torrimex.Navsuite.Tests
             Assert.Null(exceptionThrown);
 
             Assert.Contains(MasterNodeProcess.MachineName, NodeStatusRegister.Instance.AvailableNodes);
+        }
+
+        [Fact]
+        public void MasterStatusExceptionsComeBackFromTheMaster()
+        {
+            Exception exceptionThrown;
+            ModelServer.ModelServer modelServer = (ModelServer.ModelServer)Activator.GetObject(
+                typeof(ModelServer.ModelServer), ModelServerFacade.GetModelServerUrl(MasterNodeProcess.MachineName));
+
+            MasterStatusFlags flags = MasterStatusFlags.OnlyOneMasterNodeCandidate | MasterStatusFlags.MasterNodeNotAmongAvailableNodes;
+            modelServer.TryExecuteCommand(new ThrowCommand(new MasterStatusException(new MasterStatusChangedEventArgs(flags, MasterStatusFlags.Invalid, null))), out exceptionThrown);
+            MasterStatusException masterStatusException = Assert.IsType<MasterStatusException>(exceptionThrown);
+            Assert.Equal(flags, masterStatusException.MasterStatusFlags);
+            Assert.Equal(flags, masterStatusException.MasterStatusChangedEventArgs.MasterStatusFlags);
+
+            modelServer.TryExecuteCommand(new ThrowCommand(new MasterSelectionRequiredException("select a master")), out exceptionThrown);
+            Assert.Equal("select a master", Assert.IsType<MasterSelectionRequiredException>(exceptionThrown).Message);
         }
 
         [Fact]

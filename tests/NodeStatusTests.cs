@@ -210,6 +210,11 @@ namespace Torrimex.Navsuite.Tests
                 handler.MediaServer = "";
             }
             Assert.Equal(MediaServerStatus.NotSet, handler.MediaServerAvailable);
+
+            // A media server named by another part of the node is checked too.
+            EventMediatorFacade.Publish(new MediaServerChangedEventArgs("NODE3"));
+            Assert.True(TestSupport.WaitUntil(() => handler.MediaServerAvailable == MediaServerStatus.Unavailable, Timeout));
+            handler.MediaServer = "";
         }
 
         [Theory]

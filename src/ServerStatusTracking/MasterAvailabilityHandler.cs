@@ -234,11 +234,12 @@ namespace Torrimex.Navsuite.ServerStatusTracking
                 return;
             try
             {
-                // Handlers are read without the lock that the synchronized add and remove
-                // accessors take.
-                if(_BeforeMasterStatusChanged != null)
+                // Each handler field is read once: the synchronized add and remove accessors may
+                // change it meanwhile.
+                MasterStatusChangedHandler beforeMasterStatusChanged = _BeforeMasterStatusChanged;
+                if(beforeMasterStatusChanged != null)
                 {
-                    _BeforeMasterStatusChanged(masterStatusFlags, previousMasterStatusFlags, nodeStatusRegister);
+                    beforeMasterStatusChanged(masterStatusFlags, previousMasterStatusFlags, nodeStatusRegister);
                 }
 
                 // Online wins over candidacy here, the reverse of the order in
@@ -263,9 +264,10 @@ namespace Torrimex.Navsuite.ServerStatusTracking
             {
                 // Runs in finally, so After handlers fire even if a Before handler or the
                 // availability update throws.
-                if (_AfterMasterStatusChanged != null)
+                MasterStatusChangedHandler afterMasterStatusChanged = _AfterMasterStatusChanged;
+                if (afterMasterStatusChanged != null)
                 {
-                    _AfterMasterStatusChanged(masterStatusFlags, previousMasterStatusFlags, nodeStatusRegister);
+                    afterMasterStatusChanged(masterStatusFlags, previousMasterStatusFlags, nodeStatusRegister);
                 }
             }
         }
@@ -288,9 +290,10 @@ namespace Torrimex.Navsuite.ServerStatusTracking
                 // Case-insensitive, so a change only in letter case is not reported as a master
                 // change.
                 bool change = (String.Compare(currentMasterNode, requestedMasterNode, true) != 0);
-                if (change && _BeforeMasterNodeChanged != null)
+                MasterNodeChangedHandler beforeMasterNodeChanged = _BeforeMasterNodeChanged;
+                if (change && beforeMasterNodeChanged != null)
                 {
-                    _BeforeMasterNodeChanged(requestedMasterNode, currentMasterNode);
+                    beforeMasterNodeChanged(requestedMasterNode, currentMasterNode);
                 }
                 // SetMaster is published even when the master is unchanged; only the Before
                 // notification depends on a change.
@@ -311,14 +314,16 @@ namespace Torrimex.Navsuite.ServerStatusTracking
 
             // Read before SetMaster so handlers receive the previous master node name.
             string currentMasterNode = NodeConfigHelper.Instance.MasterNode;
-            if (_BeforeMasterNodeSet != null)
+            MasterNodeChangedHandler beforeMasterNodeSet = _BeforeMasterNodeSet;
+            if (beforeMasterNodeSet != null)
             {
-                _BeforeMasterNodeSet(masterNodeName, currentMasterNode);
+                beforeMasterNodeSet(masterNodeName, currentMasterNode);
             }
             NodeStatusRegister.Instance.SetMaster(masterNodeName);
-            if (_AfterMasterNodeSet != null)
+            MasterNodeChangedHandler afterMasterNodeSet = _AfterMasterNodeSet;
+            if (afterMasterNodeSet != null)
             {
-                _AfterMasterNodeSet(masterNodeName, currentMasterNode);
+                afterMasterNodeSet(masterNodeName, currentMasterNode);
             }
         }
         #endregion

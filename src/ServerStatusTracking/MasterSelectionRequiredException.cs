@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 
 namespace Torrimex.Navsuite.ServerStatusTracking
 {
@@ -22,5 +23,9 @@ namespace Torrimex.Navsuite.ServerStatusTracking
 		public MasterSelectionRequiredException( string message, Exception innerException ): base( message, innerException )
 		{
 		}		
+
+		protected MasterSelectionRequiredException( SerializationInfo info, StreamingContext context ): base( info, context )
+		{
+		}
 	}
 }

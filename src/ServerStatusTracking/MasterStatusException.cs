@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 
 using Torrimex.Navsuite.Common;
 using Torrimex.Navsuite.ServerCommon;
@@ -40,5 +41,18 @@ namespace Torrimex.Navsuite.ServerStatusTracking
             _MasterStatusFlags = masterStatusChangedEventArgs.MasterStatusFlags;
         }
 
+        protected MasterStatusException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
+        {
+            _MasterStatusChangedEventArgs = (MasterStatusChangedEventArgs)info.GetValue("_MasterStatusChangedEventArgs", typeof(MasterStatusChangedEventArgs));
+            _MasterStatusFlags = (MasterStatusFlags)info.GetValue("_MasterStatusFlags", typeof(MasterStatusFlags));
+        }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("_MasterStatusChangedEventArgs", _MasterStatusChangedEventArgs);
+            info.AddValue("_MasterStatusFlags", _MasterStatusFlags);
+        }
     }
 }

@@ -57,7 +57,7 @@ namespace Torrimex.Navsuite.ServerStatusTracking
 			if (MasterStatusHelper.IsOnline(masterStatusFlags))
 			{
 				string masterNode = NodeConfigHelper.Instance.MasterNode;
-				if(masterNode == _LocalMachineName)
+				if(String.Compare(masterNode, _LocalMachineName, true) == 0)
 				{
 					masterNode = masterNode + " " + LT.Get("(THIS NODE)");
 				}

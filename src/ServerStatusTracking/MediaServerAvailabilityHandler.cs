@@ -98,6 +98,7 @@ namespace Torrimex.Navsuite.ServerStatusTracking
         private void OnMediaServerChanged(string mediaServer)
         {
             _MediaServer = mediaServer;
+            SetMediaServerAvailable();
         }
     }
 

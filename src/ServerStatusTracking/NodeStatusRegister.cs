@@ -139,13 +139,18 @@ namespace Torrimex.Navsuite.ServerStatusTracking
             SingletonRegistry.SetInstantiationState(MethodBase.GetCurrentMethod().DeclaringType, InstantiationState.Disposing);
             _ReadyToActAsMaster = false;
             EventMediatorFacade.Unsubscribe(this);
+            NetworkAvailabilityHandler.Instance.NetworkUnavailable -= new NetworkAvailabilityHandler.AvailabilityChangedHandler(Instance_NetworkUnavailable);
 
-            if (_MasterStatusCalculationTimer != null)
+            // Taken so that a calculation under way finishes with the timer it started with.
+            lock (_DetermineMasterStatusLock)
             {
-                _MasterStatusCalculationTimer.Elapsed -= new ElapsedEventHandler(_MasterStatusCalculationTimer_Elapsed);
-                _MasterStatusCalculationTimer.Stop();
-                _MasterStatusCalculationTimer.Dispose();
-                _MasterStatusCalculationTimer = null;
+                if (_MasterStatusCalculationTimer != null)
+                {
+                    _MasterStatusCalculationTimer.Elapsed -= new ElapsedEventHandler(_MasterStatusCalculationTimer_Elapsed);
+                    _MasterStatusCalculationTimer.Stop();
+                    _MasterStatusCalculationTimer.Dispose();
+                    _MasterStatusCalculationTimer = null;
+                }
             }
 
             if (_MasterStatusFlagsStableTimer != null)
@@ -234,7 +239,10 @@ namespace Torrimex.Navsuite.ServerStatusTracking
                 // the effect achieved by this method call. This is important because a nodestatusregister entry can expire from timeout between two
                 // calculations and send a wrong message by not being reported as available.
 
-                _MasterStatusCalculationTimer.Stop();
+                if (_MasterStatusCalculationTimer != null)
+                {
+                    _MasterStatusCalculationTimer.Stop();
+                }
                 try
                 {
                     if (_SuppressMasterCalculation)
@@ -363,7 +371,10 @@ namespace Torrimex.Navsuite.ServerStatusTracking
                 }
                 finally
                 {
-                    _MasterStatusCalculationTimer.Start();
+                    if (_MasterStatusCalculationTimer != null)
+                    {
+                        _MasterStatusCalculationTimer.Start();
+                    }
                 }
             }
         }
