@@ -1,10 +1,7 @@
 using System;
 using System.IO;
-using System.IO.Ports;
-using System.Text;
 using System.Reflection;
 using System.Data;
-using System.Net.Sockets;
 using System.Runtime.Serialization;
 using Torrimex.Toolkit.NetworkTools;
 using System.Runtime.Serialization.Formatters.Binary;
@@ -34,7 +31,6 @@ namespace Torrimex.Navsuite.EventMediator
         public byte[] Serialize(PublishableEventArgs args, EventPriority eventPriority, out MessageHeader messageHeader)
 		{
 			MemoryStream memoryStream = new MemoryStream();
-			BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
 
 			// durint this constructor call, the message number is incremented
 			messageHeader = new MessageHeader(_MachineName, SoftwareVersionHelper.SoftwareVersion, eventPriority, args.IgnoreIfSoftwareVersionMismatches);
@@ -137,14 +133,13 @@ namespace Torrimex.Navsuite.EventMediator
 
 			if (eventArgsParameters.Length != methodParameters.Length)
 			{
-				StringBuilder values = new StringBuilder();
-				string[] nameStrArray = new string[eventArgsParameters.Length];
+				string[] parameterTypeNames = new string[eventArgsParameters.Length];
 
 				for (int i = 0; i < eventArgsParameters.Length; i++)
 				{
-					nameStrArray[i] = eventArgsParameters[i].ParameterType.Name;
+					parameterTypeNames[i] = eventArgsParameters[i].ParameterType.Name;
 				}
-				string msg = string.Format("Expected parameters: ({0}) or ({1})", eventType.Name, string.Join(", ", nameStrArray));
+				string msg = string.Format("Expected parameters: ({0}) or ({1})", eventType.Name, string.Join(", ", parameterTypeNames));
 				throw new EventMediatorException(msg);
 			}
 
@@ -152,8 +147,8 @@ namespace Torrimex.Navsuite.EventMediator
 			{
 				if (eventArgsParameters[i].ParameterType != methodParameters[i].ParameterType)
 				{
-					string msg2 = string.Format("Par #{4}, {0}:{1} not matching {2}:{3}", mInfo.Name, methodParameters[i].ParameterType, eventType, eventArgsParameters[i].ParameterType, i + 1);
-					throw new EventMediatorException(msg2);
+					string msg = string.Format("Par #{4}, {0}:{1} not matching {2}:{3}", mInfo.Name, methodParameters[i].ParameterType, eventType, eventArgsParameters[i].ParameterType, i + 1);
+					throw new EventMediatorException(msg);
 				}
 			}
 

@@ -11,7 +11,7 @@ namespace Torrimex.Navsuite.EventMediator
             bool marshalToGuiThread,
             bool handlerTakesPublishableEventArgsArgument)
         {
-            _Subscription = new WeakReference(subscriber);
+            _SubscriberReference = new WeakReference(subscriber);
             _MethodInfo = methodInfo;
             _MarshalToGuiThread = marshalToGuiThread;
             _HandlerTakesPublishableEventArgsArgument = handlerTakesPublishableEventArgsArgument;
@@ -43,7 +43,7 @@ namespace Torrimex.Navsuite.EventMediator
                 try
                 {
                     return
-                        _Subscription.Target;
+                        _SubscriberReference.Target;
                 }
                 catch
                 {
@@ -67,7 +67,7 @@ namespace Torrimex.Navsuite.EventMediator
             get { return _HandlerTakesPublishableEventArgsArgument; }
         }
 
-        private WeakReference _Subscription;
+        private WeakReference _SubscriberReference;
         private MethodInfo _MethodInfo;
         private bool _MarshalToGuiThread;
         private bool _HandlerTakesPublishableEventArgsArgument;

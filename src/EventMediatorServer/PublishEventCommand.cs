@@ -58,8 +58,6 @@ namespace Torrimex.Navsuite.EventMediatorServer
 		/// </summary>
 		public object Execute()
 		{
-			string traceMessage = null;
-			
 			// Send the request at least once even if not enabled by the config
 			int i = 0;
 			while (true)
@@ -84,7 +82,7 @@ namespace Torrimex.Navsuite.EventMediatorServer
 
 					if (i > 0)
 					{
-                        traceMessage = string.Format("Resending UDP event message #:{0}. Attempt #{1}", _MessageNumber, i);
+                        string traceMessage = string.Format("Resending UDP event message #:{0}. Attempt #{1}", _MessageNumber, i);
                         EventMediator.EventMediator.TraceLogFilter.WriteLine(System.Diagnostics.TraceLevel.Warning, traceMessage);
 					}
 
