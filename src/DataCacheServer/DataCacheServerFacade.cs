@@ -115,7 +115,7 @@ namespace Torrimex.Navsuite.DataCacheServer
 		public static object ExecuteCommand(ICommand command, TimeSpan timeout, bool ignoreMasterStatus)
 		{
 			Exception exceptionThrown;
-			object obj = TryExecuteCommand(command, timeout, ignoreMasterStatus, out exceptionThrown);
+			object result = TryExecuteCommand(command, timeout, ignoreMasterStatus, out exceptionThrown);
 			if(exceptionThrown != null)
 			{
 				if(AppSettingsHelper.RaiseMasterStatusExceptions)
@@ -127,7 +127,7 @@ namespace Torrimex.Navsuite.DataCacheServer
 					throw exceptionThrown;
 				}
 			}
-			return obj;
+			return result;
 		} 
 		
 		public static object TryExecuteCommand(ICommand command, TimeSpan timeout, bool ignoreMasterStatus, out Exception exceptionThrown)

@@ -248,10 +248,8 @@ namespace Torrimex.Navsuite.DataCaching
                     ICommand command =
                         new CacheAccessCommand(cacheAccessor, dataCacheEntry.VersionInfo);
 
-                    CacheAccessCommandResults cacheAccessCommandResults =
+                    return
                         DataCacheServerFacade.ExecuteCommand(command) as CacheAccessCommandResults;
-
-                    return cacheAccessCommandResults;
                 }
                 else
                 {
@@ -526,7 +524,7 @@ namespace Torrimex.Navsuite.DataCaching
         }
 
         [EventHandlerAttribute(typeof(DataSetRefreshRequiredEventArgs))]
-        private void HandleDataCacheUpdate(string clientMachineName, string dataSetName)
+        private void HandleDataSetRefreshRequired(string clientMachineName, string dataSetName)
         {
             if (!_NodeConfigHelper.IsMaster)
             {
