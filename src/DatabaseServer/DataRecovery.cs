@@ -68,8 +68,7 @@ namespace Torrimex.Navsuite.DatabaseServer
                             string fileName = fileInfo.Name;
                             // The completion marker is not a data file, so it has no counterpart
                             // to check in Current.
-                            string backupCompleted = "BackupCompleted";
-                            if (fileName == backupCompleted)
+                            if (fileName == "BackupCompleted")
                             {
                                 continue;
                             }
@@ -546,7 +545,7 @@ namespace Torrimex.Navsuite.DatabaseServer
                     if (backupSourceDirectory.Exists)
                     {
                         //DirectoryName machineName timestamp Schema.ext
-                        DirectoryInfo[] backupSubdirectories = backupSourceDirectory.GetDirectories("*_*_????????_??????_*");
+                        DirectoryInfo[] backupSubdirectories = backupSourceDirectory.GetDirectories(BackupDirectoryName.BackupSubdirectorySearchString);
                         foreach (DirectoryInfo backupSubdirectory in backupSubdirectories)
                         {
                             string backupCompletedFilePath = Path.Combine(backupSubdirectory.FullName, "BackupCompleted");
@@ -557,10 +556,9 @@ namespace Torrimex.Navsuite.DatabaseServer
                             }
                         }
 
-                        Comparison<BackupDirectoryName> comparison = BackupDirectoryName.CompareBackupDirectoriesByDate;
                         // Sorting after each drive keeps the combined list ordered once all drives
                         // are read.
-                        backupList.Sort(comparison);
+                        backupList.Sort(BackupDirectoryName.CompareBackupDirectoriesByDate);
                     }
                 }
             }

@@ -103,31 +103,29 @@ namespace Torrimex.Navsuite.DatabaseServer.Migration
 					DataMigrationLogHelper.LogMessage(logMessage);
 					return false;
 				}
-				string classNode = string.Format("Torrimex.Navsuite.DataMigration.{0}FromSchema_{1}_ToSchema_{2}_Migrator", dataType, fromSchemaVersion, toSchemaVersion);
+				string migratorTypeName = string.Format("Torrimex.Navsuite.DataMigration.{0}FromSchema_{1}_ToSchema_{2}_Migrator", dataType, fromSchemaVersion, toSchemaVersion);
 				
 				// Look for the migrator class in the assembly DLL
 				// This class must supply a static method called Migrate()
-				Type maptype = migrationAssembly.GetType(classNode);
-				if (maptype == null)
+				Type migratorType = migrationAssembly.GetType(migratorTypeName);
+				if (migratorType == null)
 				{
-					logMessage = string.Format("Could not load type {0}", classNode );
+					logMessage = string.Format("Could not load type {0}", migratorTypeName );
 					DataMigrationLogHelper.LogMessage(logMessage);
 					return false;
 				}
 				// Look for the method "Migrate"
-				MethodInfo method = maptype.GetMethod("Migrate");
+				MethodInfo method = migratorType.GetMethod("Migrate");
 				if (method == null)
 				{
-					logMessage = "Could not get method Migrate() in type " + classNode;
+					logMessage = "Could not get method Migrate() in type " + migratorTypeName;
 					DataMigrationLogHelper.LogMessage(logMessage);
 					return false;
 				}
 				// Call the static method Migrate
-				bool success;
 				try
 				{
-					success = (bool) method.Invoke(null, new Object[] {migrationFromSubdirectory, migrationToSubdirectory});
-					return success;
+					return (bool) method.Invoke(null, new Object[] {migrationFromSubdirectory, migrationToSubdirectory});
 				}
 				catch(Exception ex)
 				{
