@@ -49,7 +49,7 @@ namespace Torrimex.Navsuite.ModelServer
 
 		public static string GetModelServerUrl(string serverName)
 		{
-			return String.Format("tcp://{0}:{1}/{2}", serverName, AppSettingsHelper.ServerPort, "ModelServer.rem");
+			return String.Format("tcp://{0}:{1}/{2}", serverName, AppSettingsHelper.ServerPort, ModelServer.ObjectUri);
 		}
 
         private static ModelServer ModelServer
@@ -60,14 +60,14 @@ namespace Torrimex.Navsuite.ModelServer
 		        // rebuilding the proxy.
 		        lock (_NodeConfigHelper.SyncRoot)
 		        {
-                    string tempCurrentMasterNode = NodeConfigHelper.Instance.MasterNode;
+                    string masterNode = NodeConfigHelper.Instance.MasterNode;
                     
                     // The proxy is rebuilt when it was invalidated or the configured master node
                     // has changed.
                     if (_ModelServer == null || 
-                        _CurrentMasterNode != tempCurrentMasterNode)
+                        _CurrentMasterNode != masterNode)
                     {
-                        string modelServerUrl = GetModelServerUrl(tempCurrentMasterNode);
+                        string modelServerUrl = GetModelServerUrl(masterNode);
                         Exception exceptionThrown = null;
                         try
                         {
@@ -95,7 +95,7 @@ namespace Torrimex.Navsuite.ModelServer
 
                         // Recorded even when activation failed, so a broken proxy is kept until it
                         // is invalidated.
-                        _CurrentMasterNode = tempCurrentMasterNode;
+                        _CurrentMasterNode = masterNode;
                     }
                     return _ModelServer;
                 }
@@ -105,7 +105,7 @@ namespace Torrimex.Navsuite.ModelServer
 		public static void RefreshProxy()
 		{
 		    // Reading the property is enough to rebuild a stale proxy.
-		    ModelServer temp = ModelServer;
+		    ModelServer modelServer = ModelServer;
 		}
 
         public static void InvalidateProxy()

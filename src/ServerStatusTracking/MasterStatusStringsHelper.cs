@@ -134,8 +134,6 @@ namespace Torrimex.Navsuite.ServerStatusTracking
 						if (nodeStatusRegisterEntry.MachineName != _LocalMachineName)
 						{
 							nodeStatusRegisterEntry.CalculateTimedOut();
-							// Reading IsValid has no use besides any effect of the getter itself.
-							bool isValid = nodeStatusRegisterEntry.IsValid;
 						}
 					}
 				}

@@ -117,8 +117,8 @@ namespace Torrimex.Navsuite.ServerStatusTracking
     [System.Reflection.Obfuscation(Feature = "renaming")]
     public class MediaServerChangedEventArgs : PublishableEventArgs
     {
-        public MediaServerChangedEventArgs(string MediaServer)
-            : base(MediaServer)
+        public MediaServerChangedEventArgs(string mediaServer)
+            : base(mediaServer)
         {
         }
 

@@ -302,7 +302,7 @@ namespace Torrimex.Navsuite.ServerStatusTracking
                         case 1:
                             // there's only one master candidate
 
-                            _MasterNodeCandidate = masterNodes[0]; ;
+                            _MasterNodeCandidate = masterNodes[0];
                             masterStatusFlags |= MasterStatusFlags.OnlyOneMasterNodeCandidate;
 
                             if (!clone.ContainsKey(_MasterNodeCandidate))
