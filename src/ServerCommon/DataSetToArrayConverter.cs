@@ -86,25 +86,25 @@ namespace Torrimex.Navsuite.ServerCommon
 
 			for(int i = 0; i < tableCount; ++i)
 			{
-				Array tableRows = dataSetArray.GetValue(i) as Array;
+				Array columnsAsArray = dataSetArray.GetValue(i) as Array;
 				DataTable dataTable = dataTables[i];
 				DataColumnCollection dataColumns = dataTable.Columns;
 				int dataColumnCount = dataColumns.Count;
-				Array columnsAsArray = tableRows.GetValue(0) as Array;
-				int rowCount = columnsAsArray.Length;				
+				Array columnContents = columnsAsArray.GetValue(0) as Array;
+				int rowCount = columnContents.Length;				
 
 				for(int j = 0; j < rowCount; ++j)
 				{
 					// Get the rowState for this row
-					Array rowStates = (Array)tableRows.GetValue(dataColumnCount);
+					Array rowStates = (Array)columnsAsArray.GetValue(dataColumnCount);
 					DataRowState rowState = (DataRowState)rowStates.GetValue(j);
 
 					DataRow dataRow = dataTable.NewRow();
 
 					for(int k = 0; k < dataColumnCount; ++k)
 					{						
-						columnsAsArray = tableRows.GetValue(k) as Array;
-						object columnContent = columnsAsArray.GetValue(j);
+						columnContents = columnsAsArray.GetValue(k) as Array;
+						object columnContent = columnContents.GetValue(j);
 						if(columnContent == null)
 						{
 							columnContent = DBNull.Value;
